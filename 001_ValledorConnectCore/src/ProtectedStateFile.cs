@@ -13,12 +13,16 @@ public static class ProtectedStateFile
     public static FileStream CreateNew(string path)
     {
         if (OperatingSystem.IsWindows()) return CreateWindows(path);
+#if NETFRAMEWORK
+        return Net48Compatibility.CreateOwnerOnly(path);
+#else
         return new FileStream(path, new FileStreamOptions
         {
             Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None,
             Options = FileOptions.WriteThrough,
             UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
         });
+#endif
     }
 
     [SupportedOSPlatform("windows")]
