@@ -106,7 +106,7 @@ public class HttpConnectProxyTests
     /// The gateway stand-in: reads the tunnel request line, answers with the given reply when the
     /// key matches, then serves the page.
     /// </summary>
-    private static Func<Stream, TestServer, Task> Gateway(string key, string acknowledgement) => async (stream, server) =>
+    internal static Func<Stream, TestServer, Task> Gateway(string key, string acknowledgement) => async (stream, server) =>
     {
         var line = new List<byte>();
         var one = new byte[1];
@@ -118,7 +118,7 @@ public class HttpConnectProxyTests
         await TestServer.Page(stream, new TestServer((_, _) => Task.CompletedTask));
     };
 
-    private static ClientConfiguration GatewayConfiguration(TestServer gateway)
+    internal static ClientConfiguration GatewayConfiguration(TestServer gateway)
     {
         var keyFile = Path.Combine(TestFiles.Directory(), "key.txt");
         File.WriteAllText(keyFile, "secret-key\n");
