@@ -58,7 +58,12 @@ internal sealed class BrandLinkButton : Button
         base.OnPaint(e);
         // The logo is drawn in a 24-pixel square at 96 DPI scaled to the current DPI, e.g. 36
         // pixels at 144 DPI, keeping its aspect ratio and centred in the button.
+#if NETFRAMEWORK
+        // Mono has no Control.DeviceDpi at run time; the DPI of the paint surface stands in for it.
+        var side = 24f * e.Graphics.DpiX / 96f;
+#else
         var side = 24f * DeviceDpi / 96f;
+#endif
         var scale = Math.Min(side / logo.Width, side / logo.Height);
         var width = logo.Width * scale;
         var height = logo.Height * scale;
