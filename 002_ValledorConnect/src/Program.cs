@@ -55,7 +55,7 @@ internal static class Program
                     else WindowsRecoveryTask.Unregister();
                     return 0;
                 }
-                catch (IOException error)
+                catch (Exception error) when (error is IOException or PlatformNotSupportedException)
                 {
                     Console.Error.WriteLine(error.Message);
                     return 1;
@@ -111,7 +111,9 @@ internal static class Program
         try
         {
             using var process = Process.GetProcessById(processId);
-            process.WaitForExit();
+            // Polled rather than waited for: Mono's wait returns at once for a process it did not
+            // start.
+            while (!process.HasExited) Thread.Sleep(1000);
         }
         catch (ArgumentException)
         {
