@@ -83,7 +83,7 @@ internal static class Program
             Application.Run(new MainForm(configuration, configurationPath, hosts, universalAccess, managedAccess));
             return 0;
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             MessageBox.Show(error.Message, "VALLEDOR", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;

@@ -29,11 +29,11 @@ internal sealed class SettingsForm : Form
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
         host.Text = configuration.ServerHost;
-        port.Value = configuration.ServerPort;
+        port.Value = InRange(port, configuration.ServerPort);
         keyFile.Text = configuration.TokenFile;
         pilot.Checked = configuration.IsPilot;
-        pilotTlsPort.Value = configuration.PilotTlsPort;
-        pilotHttpPort.Value = configuration.PilotHttpPort;
+        pilotTlsPort.Value = InRange(pilotTlsPort, configuration.PilotTlsPort);
+        pilotHttpPort.Value = InRange(pilotHttpPort, configuration.PilotHttpPort);
 
         var browse = Theme.Button("Обзор…");
         browse.Click += (_, _) =>
@@ -73,6 +73,9 @@ internal sealed class SettingsForm : Form
     internal ClientConfiguration Configuration { get; private set; }
 
     private static NumericUpDown Port() => new() { Minimum = 1, Maximum = 65535, Width = 100 };
+
+    /// <summary>A hand-edited file may hold a port outside the field's range, which the field would refuse.</summary>
+    private static decimal InRange(NumericUpDown field, int value) => Math.Min(Math.Max(value, field.Minimum), field.Maximum);
 
     private void Accept()
     {
