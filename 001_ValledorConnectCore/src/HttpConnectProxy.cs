@@ -74,7 +74,11 @@ public sealed class HttpConnectProxy(Func<Destination, int, CancellationToken, T
         {
             while (!lifetime.IsCancellationRequested)
             {
-                var client = await current.AcceptTcpClientAsync(lifetime.Token).ConfigureAwait(false);
+                TcpClient client;
+                // A failed accept, such as a client that reset before it completed, loses only that
+                // connection; the loop goes on taking new ones.
+                try { client = await current.AcceptTcpClientAsync(lifetime.Token).ConfigureAwait(false); }
+                catch (SocketException) when (!lifetime.IsCancellationRequested) { continue; }
                 // The count is raised before the check so concurrent accepts can't both slip under
                 // the limit; a rejected client is closed and the count restored.
                 if (Interlocked.Increment(ref active) > MaximumConnections)

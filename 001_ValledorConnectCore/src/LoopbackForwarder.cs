@@ -51,7 +51,11 @@ internal sealed class LoopbackForwarder : ILocalForwarder
         {
             while (!lifetime.IsCancellationRequested)
             {
-                var client = await listener.AcceptTcpClientAsync(lifetime.Token).ConfigureAwait(false);
+                TcpClient client;
+                // A failed accept, such as a client that reset before it completed, loses only that
+                // connection; the loop goes on taking new ones.
+                try { client = await listener.AcceptTcpClientAsync(lifetime.Token).ConfigureAwait(false); }
+                catch (SocketException) when (!lifetime.IsCancellationRequested) { continue; }
                 // Beyond 64 live relays, new connections are closed at once rather than queued.
                 if (clients.Count >= 64) { client.Dispose(); continue; }
                 var task = HandleAsync(client, destination, port);
@@ -80,9 +84,10 @@ internal sealed class LoopbackForwarder : ILocalForwarder
                 using var upstream = await transport.OpenAsync(destination, port, timeout.Token).ConfigureAwait(false);
                 timeout.CancelAfter(Timeout.InfiniteTimeSpan);
                 using var session = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+                session.CancelAfter(TimeSpan.FromMinutes(3));
                 var local = client.GetStream();
-                var outbound = PumpAsync(local, upstream, session.Token);
-                var inbound = PumpAsync(upstream, local, session.Token);
+                var outbound = PumpAsync(local, upstream, session);
+                var inbound = PumpAsync(upstream, local, session);
                 // If the local side closes cleanly, the reply from upstream is still drained; any
                 // other first completion ends both directions at once.
                 var completed = await Task.WhenAny(outbound, inbound).ConfigureAwait(false);
@@ -98,20 +103,19 @@ internal sealed class LoopbackForwarder : ILocalForwarder
         }
     }
 
-    private static async Task PumpAsync(Stream source, Stream target, CancellationToken ct)
+    private static async Task PumpAsync(Stream source, Stream target, CancellationTokenSource session)
     {
         var bytes = new byte[64 * 1024];
         while (true)
         {
-            // A fresh token on each pass makes the 3-minute limit an idle timeout that resets with
-            // every chunk, not a cap on the whole session.
-            using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            idle.CancelAfter(TimeSpan.FromMinutes(3));
-            int read = await source.ReadAsync(bytes, idle.Token).ConfigureAwait(false);
+            // Both directions share the session's deadline and each chunk restarts it, so the
+            // 3-minute limit is an idle timeout for the whole session, not for one silent direction.
+            int read = await source.ReadAsync(bytes, session.Token).ConfigureAwait(false);
             // Zero bytes means the source reached end of stream.
             if (read == 0) break;
-            await target.WriteAsync(bytes.AsMemory(0, read), idle.Token).ConfigureAwait(false);
-            await target.FlushAsync(idle.Token).ConfigureAwait(false);
+            session.CancelAfter(TimeSpan.FromMinutes(3));
+            await target.WriteAsync(bytes.AsMemory(0, read), session.Token).ConfigureAwait(false);
+            await target.FlushAsync(session.Token).ConfigureAwait(false);
         }
     }
 

@@ -115,6 +115,9 @@ public sealed class ScopedDnsServer : IAsyncDisposable
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { break; }
             catch (SocketException) when (lifetime.IsCancellationRequested) { break; }
             catch (ObjectDisposedException) when (lifetime.IsCancellationRequested) { break; }
+            // A failed accept, such as a client that reset before it completed, loses only that
+            // connection.
+            catch (SocketException) { continue; }
             // The count is raised before the check so concurrent accepts can't both slip under the
             // limit.
             if (Interlocked.Increment(ref active) > MaximumTcpClients)
