@@ -197,25 +197,25 @@ public sealed class ScopedNrptRouting : INameRouting
         ValidateSnapshotShape(snapshot);
         if (snapshot.HasDomainPolicy)
             throw Conflict("На компьютере настроена групповая политика DNS. Автоматическое подключение VALLEDOR отменено.", "POLICY");
-        var ownned = journal?.Entries.Where(x => x.Rule is not null).Select(x => x.Rule!).ToArray() ?? [];
+        var owned = journal?.Entries.Where(x => x.Rule is not null).Select(x => x.Rule!).ToArray() ?? [];
         foreach (var rule in snapshot.LocalRules)
-            if (rule.Namespaces.Any(Overlaps) && !ownned.Any(x => Equivalent(x, rule)))
+            if (rule.Namespaces.Any(Overlaps) && !owned.Any(x => Equivalent(x, rule)))
                 throw Conflict("Найдены существующие правила DNS для адресов VALLEDOR. Они сохранены.", "CONFLICT");
-        foreach (var rule in ownned)
+        foreach (var rule in owned)
             if (snapshot.LocalRules.Count(x => Equivalent(x, rule)) != 1) throw EditedRule();
         foreach (var policy in snapshot.EffectivePolicies.Where(x => x.Namespaces.Any(Overlaps)))
         {
             // An effective policy touching a served host must cover exactly one namespace owned
             // here and exactly one server equal to DnsServer.
             if (policy.Namespaces.Length != 1) throw EffectiveConflict(phase, EffectiveConflictReason.NamespaceCount, policy.Namespaces.Length);
-            if (!ownned.Any(x => x.Namespaces[0] == policy.Namespaces[0])) throw EffectiveConflict(phase, EffectiveConflictReason.ExpectedNamespace);
+            if (!owned.Any(x => x.Namespaces[0] == policy.Namespaces[0])) throw EffectiveConflict(phase, EffectiveConflictReason.ExpectedNamespace);
             if (policy.NameServers.Length != 1) throw EffectiveConflict(phase, EffectiveConflictReason.ServerCount, policy.NameServers.Length);
             if (policy.NameServers[0] != DnsServer) throw EffectiveConflict(phase, EffectiveConflictReason.ServerMismatch);
             if (!SafePolicy(policy.Settings)) throw EffectiveConflict(phase, EffectiveConflictReason.SecuritySettings, settings: policy.Settings);
         }
         if (requireAll)
         {
-            if (ownned.Length != Geo5Destinations.All.Count) throw EditedRule();
+            if (owned.Length != Geo5Destinations.All.Count) throw EditedRule();
             foreach (var host in Geo5Destinations.All.Select(x => x.Host))
             {
                 // A host counts only when exactly one effective policy names it alone, points only

@@ -175,13 +175,13 @@ internal sealed class MainForm : Form
             Margin = Padding.Empty
         };
         introduction.Controls.Add(BuildSocialLinks());
-        var essentialInformation = Theme.Label(
+        var trayHint = Theme.Label(
             "Закрытие окна сворачивает приложение в трей.", 9);
-        essentialInformation.ForeColor = Theme.Muted;
-        essentialInformation.Anchor = AnchorStyles.Left;
-        essentialInformation.MaximumSize = new Size(370, 0);
-        essentialInformation.Margin = new Padding(0, 6, 0, 0);
-        introduction.Controls.Add(essentialInformation);
+        trayHint.ForeColor = Theme.Muted;
+        trayHint.Anchor = AnchorStyles.Left;
+        trayHint.MaximumSize = new Size(370, 0);
+        trayHint.Margin = new Padding(0, 6, 0, 0);
+        introduction.Controls.Add(trayHint);
         footer.Controls.Add(introduction, 0, 0);
         exitButton.Anchor = AnchorStyles.Right;
         footer.Controls.Add(exitButton, 1, 0);
@@ -310,10 +310,10 @@ internal sealed class MainForm : Form
         int addressRow = 2 + (phoneAndChannels.Length + 1) / 2;
         table.Controls.Add(address, 0, addressRow);
         table.SetColumnSpan(address, 2);
-        var countryInformation = ContactCell("Сайт", "dealer-site.example", contacts.Source, 550,
+        var site = ContactCell("Сайт", "dealer-site.example", contacts.Source, 550,
             "Открыть сайт VALLEDOR");
-        table.Controls.Add(countryInformation, 0, addressRow + 1);
-        table.SetColumnSpan(countryInformation, 2);
+        table.Controls.Add(site, 0, addressRow + 1);
+        table.SetColumnSpan(site, 2);
         return table;
     }
 
