@@ -73,8 +73,8 @@ public static class WindowsRecoveryTask
             string installRoot = InstallationRoot();
             ValidateInstallation(executable, installRoot);
             string executableDir = Path.GetDirectoryName(executable)!;
-            // Все загруженные сборки должны находиться в каталоге исполняемого файла
-            // и иметь защищённые права доступа.
+            // Every loaded assembly must lie in the executable's folder and have protected
+            // permissions.
             if (!SamePath(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), executableDir))
             {
                 throw new IOException();
@@ -133,7 +133,7 @@ public static class WindowsRecoveryTask
                 // checked.
                 ValidateTaskSecurity((string)existingTask.GetSecurityDescriptor(7));
                 ValidatePrincipal(nativeTask);
-                // Запущенную задачу не трогаем.
+                // A running task is left alone.
                 if ((int)existingTask.State == 4)
                 {
                     throw new IOException();
@@ -305,8 +305,8 @@ public static class WindowsRecoveryTask
         XDocument actualDocument = XDocument.Load(xmlReader);
         XNamespace task = TaskNamespace;
         XElement root = actualDocument.Root ?? throw new IOException("Неизвестная задача восстановления.");
-        // Нормализуем только известные умолчания Планировщика; неизвестные схемы,
-        // атрибуты и значения отклоняются.
+        // Only the Scheduler's known defaults are normalized; unknown schemas, attributes and
+        // values are rejected.
         NormalizeSchedulerDefaults(root);
         if (root.Name != task + "Task")
         {
@@ -330,7 +330,7 @@ public static class WindowsRecoveryTask
             }
         }
 
-        // Ожидаемый контракт строится тем же кодом и сравнивается по разделам.
+        // The expected contract is built by the same code and compared section by section.
         XElement expected = XDocument.Parse(BuildTaskXml(actualExecutable)).Root!;
         foreach (string section in new[] { "Triggers", "Principals", "Actions" })
         {
@@ -366,8 +366,8 @@ public static class WindowsRecoveryTask
             }
         }
 
-        // Корень, RegistrationInfo и Settings должны содержать только известные
-        // элементы, каждый не более одного раза.
+        // The root, RegistrationInfo and Settings may hold only known elements, each at most
+        // once.
         XElement[] rootChildren = root.Elements().ToArray();
         if (rootChildren.GroupBy(x => x.Name).Any(x => x.Count() != 1) ||
             rootChildren.Any(x => x.Name != task + "RegistrationInfo" && x.Name != task + "Triggers" &&
@@ -383,7 +383,7 @@ public static class WindowsRecoveryTask
         HashSet<XName> knownSettings = expected.Element(task + "Settings")!.Elements().Select(x => x.Name).ToHashSet();
         foreach (XElement setting in settings.Elements().Where(x => !knownSettings.Contains(x.Name)))
         {
-            // Неизвестные настройки заставляют пересоздать задачу из контракта.
+            // Unknown settings force the task to be recreated from the contract.
             if (setting.Name != task + "UseUnifiedSchedulingEngine" || setting.Value != "false" ||
                 setting.HasAttributes || setting.HasElements)
             {
@@ -435,7 +435,7 @@ public static class WindowsRecoveryTask
             }
             foreach (XElement displayName in displayNames)
             {
-                // Единственное простое DisplayName не влияет на контекст запуска.
+                // A single plain DisplayName does not affect the run context.
                 displayName.Remove();
             }
         }
@@ -461,7 +461,7 @@ public static class WindowsRecoveryTask
                 XElement? child = settings.Element(task + name);
                 if (child == null)
                 {
-                    // Отсутствующий элемент заменяется явным значением по умолчанию.
+                    // A missing element is replaced by its explicit default.
                     settings.Add(new XElement(task + name, value));
                 }
             }
@@ -488,8 +488,6 @@ public static class WindowsRecoveryTask
             {
                 throw new IOException("Изменена политика задачи.");
             }
-            // Для задач версий до 0.1.14 включительно отсутствующий или ложный флаг
-            // заменяется значением true.
             bool legacyEngine = IsLegacyEngineContract(root);
             // A missing engine flag is only filled in for tasks from version 0.1.14 or earlier.
             // For newer versions the flag must be present.
@@ -514,7 +512,7 @@ public static class WindowsRecoveryTask
 
             foreach (XElement childInstance in settings.Elements(task + "DisallowStartOnRemoteAppSession").ToArray())
             {
-                // Допускается только единственное простое значение false; элемент удаляется.
+                // Only a single plain false is allowed; the element is removed.
                 if (childInstance.HasAttributes || childInstance.HasElements ||
                     !IsBoolean(childInstance.Value, false) ||
                     settings.Elements(childInstance.Name).Count() != 1)
@@ -528,7 +526,7 @@ public static class WindowsRecoveryTask
         XElement? boot = root.Element(task + "Triggers")?.Element(task + "BootTrigger");
         if (boot != null && boot.Element(task + "Enabled") == null)
         {
-            // Отсутствующий Enabled у BootTrigger означает true.
+            // A BootTrigger without Enabled means true.
             boot.Add(new XElement(task + "Enabled", "true"));
         }
     }
@@ -632,8 +630,8 @@ public static class WindowsRecoveryTask
         {
             return false;
         }
-        // Windows игнорирует хвостовые точки и пробелы в компонентах пути,
-        // поэтому такие компоненты отклоняются.
+        // Windows ignores trailing dots and spaces in path components, so such components are
+        // rejected.
         return path.Split('\\').All(part => part.Length > 0 && part != "." && part != ".." &&
             !part.EndsWith(' ') && !part.EndsWith('.'));
     }
@@ -662,7 +660,7 @@ public static class WindowsRecoveryTask
 
     private static void ValidateCompletedInstallation(string executable, string installRoot)
     {
-        // Сверяем с записью о завершённой установке в реестре.
+        // Checked against the registry record of the completed installation.
         using RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using RegistryKey uninstall = hklm.OpenSubKey(@"Software\LorriLin\Geo5Connect", false) ?? throw new IOException();
         if (uninstall.GetValueKind("Version") != RegistryValueKind.String ||
@@ -780,7 +778,7 @@ public static class WindowsRecoveryTask
 
     private static void ValidatePrincipal(dynamic task)
     {
-        // Промежуточные COM-объекты сохраняются, чтобы освободить их в finally.
+        // The intermediate COM objects are kept so that finally can release them.
         object? definition = null;
         object? principal = null;
         try
@@ -825,7 +823,7 @@ public static class WindowsRecoveryTask
         {
             return;
         }
-        // Любой другой SID отклоняется; имя учётной записи должно разрешаться в SID SYSTEM.
+        // Any other SID is rejected; an account name must resolve to the SYSTEM SID.
         if (userId.StartsWith("S-", StringComparison.OrdinalIgnoreCase) ||
             (resolveSid ?? ResolveWindowsSid).Invoke(userId) != SystemSid)
         {
