@@ -11,7 +11,7 @@ namespace Valledor.Connect.Core;
 /// </summary>
 internal sealed class LoopbackForwarder : ILocalForwarder
 {
-    private TunnelTransport transport;
+    private readonly TunnelTransport transport;
     private readonly CancellationTokenSource lifetime = new();
     private readonly List<TcpListener> listeners = [];
     private readonly List<Task> accepts = [];

@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace Valledor.Connect.Core;
 
 internal sealed class ScopedNameForwarder : ILocalForwarder

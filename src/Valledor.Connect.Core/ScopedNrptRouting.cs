@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;

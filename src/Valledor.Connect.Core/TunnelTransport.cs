@@ -1,4 +1,3 @@
-using System.Buffers;
 using System.Text;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -19,7 +18,7 @@ internal sealed class TunnelTransport
         // NoDelay sends each small write at once, so the request line is not held back by Nagle
         // batching.
         var client = new TcpClient { NoDelay = true };
-        Stream stream = null;
+        Stream? stream = null;
         try
         {
             // In pilot mode a target port of 443 picks the TLS pilot port and any other port picks
@@ -77,7 +76,7 @@ internal sealed class TunnelTransport
         {
             var read = await stream.ReadAsync(one, ct).ConfigureAwait(false);
             if (read == 0) throw new IOException("Сервер VALLEDOR закрыл соединение до подтверждения.");
-            if (one[0] == (byte)'\n') return Encoding.UTF8.GetString(bytes.ToArray());
+            if (one[0] == '\n') return Encoding.UTF8.GetString(bytes.ToArray());
             bytes.Add(one[0]);
         }
         throw new IOException("Ответ Сервера VALLEDOR превышает допустимый размер.");

@@ -91,9 +91,8 @@ internal static class ConnectionDiagnostics
         if (string.IsNullOrEmpty(message)) return "";
         // Hide PEM blocks first, so an assignment such as "ключ:" cannot take their header and leave
         // the body, then hashes and secret assignments; then limit the length.
-        return Regex.Replace(Regex.Replace(Regex.Replace(message, "-----BEGIN [^-]+-----[\\s\\S]*", "[скрыто]"), "\\b[0-9a-fA-F]{64}\\b", "[скрыто]"), "(?i)\\b(token|access[_ -]?key|ключ|password|пароль)[\"']?\\s*[:=]\\s*[\"']?[^\\s,;\"']+", "$1=[скрыто]").Length > MaximumMessageLength
-            ? Regex.Replace(Regex.Replace(Regex.Replace(message, "-----BEGIN [^-]+-----[\\s\\S]*", "[скрыто]"), "\\b[0-9a-fA-F]{64}\\b", "[скрыто]"), "(?i)\\b(token|access[_ -]?key|ключ|password|пароль)[\"']?\\s*[:=]\\s*[\"']?[^\\s,;\"']+", "$1=[скрыто]")[..MaximumMessageLength] + "…"
-            : Regex.Replace(Regex.Replace(Regex.Replace(message, "-----BEGIN [^-]+-----[\\s\\S]*", "[скрыто]"), "\\b[0-9a-fA-F]{64}\\b", "[скрыто]"), "(?i)\\b(token|access[_ -]?key|ключ|password|пароль)[\"']?\\s*[:=]\\s*[\"']?[^\\s,;\"']+", "$1=[скрыто]");
+        var masked = Regex.Replace(Regex.Replace(Regex.Replace(message, "-----BEGIN [^-]+-----[\\s\\S]*", "[скрыто]"), "\\b[0-9a-fA-F]{64}\\b", "[скрыто]"), "(?i)\\b(token|access[_ -]?key|ключ|password|пароль)[\"']?\\s*[:=]\\s*[\"']?[^\\s,;\"']+", "$1=[скрыто]");
+        return masked.Length > MaximumMessageLength ? masked[..MaximumMessageLength] + "…" : masked;
     }
 
     /// <summary>

@@ -1,7 +1,4 @@
-using System.ComponentModel;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -417,11 +414,9 @@ internal sealed class MainForm : Form
         Width = Math.Min(Width, screen.Width);
         PerformLayout();
 
-        int contentHeight = content.Height;
-        int scrollWidth = scroll.Width;
         // The current height can be smaller than the content needs before layout settles, so the
         // preferred height at the scroll panel's width is also taken.
-        contentHeight = Math.Max(contentHeight, content.GetPreferredSize(new Size(scrollWidth, 0)).Height);
+        int contentHeight = Math.Max(content.Height, content.GetPreferredSize(new Size(scroll.Width, 0)).Height);
         int footerHeight = footer.GetPreferredSize(new Size(ClientSize.Width, 0)).Height;
         var desired = SizeFromClientSize(new Size(ClientSize.Width, contentHeight + footerHeight));
         // The window never shrinks and never exceeds the screen. If the content needs 700 px but

@@ -1,8 +1,4 @@
-using Valledor.Connect.Core;
 using System.Drawing.Drawing2D;
-using System.Security;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 
 namespace Valledor.Connect;
 

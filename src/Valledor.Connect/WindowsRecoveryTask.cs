@@ -115,12 +115,10 @@ public static class WindowsRecoveryTask
             // so registering creates the task and unregistering has nothing to delete.
             existing = GetExistingTask(() => currentFolder.GetTask(TaskName));
 
-            object? nativeTask;
             if (existing != null)
             {
                 failureStage = "EXISTING";
-                nativeTask = existing;
-                dynamic existingTask = nativeTask;
+                dynamic existingTask = existing;
                 string actualExecutable = ValidateExistingTaskXml(
                     (string)existingTask.Xml,
                     executable,
@@ -132,7 +130,7 @@ public static class WindowsRecoveryTask
                 // Flags 7 ask for owner, group and DACL, so the owner and every ACE can be
                 // checked.
                 ValidateTaskSecurity((string)existingTask.GetSecurityDescriptor(7));
-                ValidatePrincipal(nativeTask);
+                ValidatePrincipal(existing);
                 // A running task is left alone.
                 if ((int)existingTask.State == 4)
                 {
@@ -172,7 +170,6 @@ public static class WindowsRecoveryTask
                 5,
                 TaskSecurity);
             registered = registeredTask;
-            nativeTask = registeredTask;
             // The task is read back after registration because the Scheduler rewrites the XML and
             // may change the principal or the ACL. The result is only accepted once it is read
             // back and checked with the same rules as an existing task.
@@ -181,7 +178,7 @@ public static class WindowsRecoveryTask
             failureStage = "ACL";
             ValidateTaskSecurity((string)registeredTask.GetSecurityDescriptor(7));
             failureStage = "VERIFY";
-            ValidatePrincipal(nativeTask);
+            ValidatePrincipal(registered);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException and not StackOverflowException)
         {
